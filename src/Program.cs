@@ -82,10 +82,8 @@ namespace WW52213
                 {
                     if (program["Name"].ToString() == programName)
                     {
-                        // Win32_Product.Uninstall reports a return code that is not a bool, so
-                        // this cast can throw. Any exception, including the one thrown below, is
-                        // caught and ends the search silently.
-                        if (!(Boolean)program.InvokeMethod("Uninstall", null))
+                        // Win32_Product.Uninstall returns 0 on success; a failure is thrown on to the caller.
+                        if ((UInt32)program.InvokeMethod("Uninstall", null) == 0)
                         {
                             return;
                         }
@@ -96,7 +94,7 @@ namespace WW52213
                     }
                 } catch
                 {
-                    return;
+                    throw;
                 }
             }
         }
