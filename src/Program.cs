@@ -89,7 +89,7 @@ namespace WW52213
                         }
                         else
                         {
-                            throw new Exception(String.Format("Unable to uninstall a targeted component of WIN-911"));
+                            throw new Exception("Unable to uninstall a targeted component of WIN-911");
                         }
                     }
                 } catch
